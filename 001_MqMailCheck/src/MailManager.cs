@@ -1,0 +1,10 @@
+namespace MqMailCheck
+{
+    /// <summary>
+    /// This class is currently empty.
+    /// </summary>
+    class MailManager
+    {
+
+    }
+}

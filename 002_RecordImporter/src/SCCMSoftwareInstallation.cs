@@ -1,0 +1,12 @@
+namespace RecordImporter
+{
+    /// <summary>
+    /// Only a parameterless constructor.
+    /// </summary>
+    public class SCCMSoftwareInstallation
+    {
+        public SCCMSoftwareInstallation()
+        {
+        }
+    }
+}
