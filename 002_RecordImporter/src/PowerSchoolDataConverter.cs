@@ -184,14 +184,14 @@ namespace RecordImporter
                 string strGrade = VNDataRow.Get(studentRec, "school_enrollment.grade_level");
 
                 tempLoc.ShortName = strRoom;
-                tempLoc.Level = VNLocation.LevelEnum.homeroom;
+                tempLoc.Level = VNLocation.LevelEnum.Room;
                 tempLoc.Country = PowerSchoolImporter.DefaultCountry();
                 tempLoc.City = school.addresses.physical.city;
                 tempLoc.Building_School = school.name;
                 // The grade level is stored in the floor slot of the location hierarchy.
                 tempLoc.Floor = strGrade;
 
-                strFullLocName = tempLoc.GetFullName(VNLocation.LevelEnum.homeroom);
+                strFullLocName = tempLoc.GetFullName(VNLocation.LevelEnum.Room);
             }
 
             return strFullLocName;

@@ -358,7 +358,7 @@ namespace RecordImporter
                                 _importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Organization_Name, district.name);
                             }
                             // The category is stored as the enum's integer value in text form.
-                            _importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Category, ((int)UserAccount.AccountCategory.Student).ToString());
+                            _importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Category, ((int)UserAccount.CategoryEnum.Student).ToString());
 
                             PowerSchoolDataConverter psc = new PowerSchoolDataConverter();
                             psc.ConvertAll(studentDataTable, _session, _importRule.ImpRuleDefinition, school);
@@ -441,7 +441,7 @@ namespace RecordImporter
                             {
                                 _importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Location, GetSchoolFullName(school, _session));
                             }
-                            _importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Category, ((int)UserAccount.AccountCategory.Staff).ToString());
+                            _importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Category, ((int)UserAccount.CategoryEnum.Employee_NonInstructional).ToString());
 
                             PowerSchoolDataConverter psc = new PowerSchoolDataConverter();
                             // Staff are converted with no school, unlike students.
@@ -496,7 +496,7 @@ namespace RecordImporter
                      Level = VNLocation.LevelEnum.BuildingSchool,
                      Country = DefaultCountry(),
                      City = school.addresses.physical.city
-                 }.GetFullName(3);
+                 }.GetFullName(VNLocation.LevelEnum.BuildingSchool);
             }
 
             return locationFullName;
