@@ -79,5 +79,38 @@ namespace MqTests
             Assert.Equal(0L, Count("SELECT COUNT(*) FROM tblUserAccount"));
             Assert.Equal(0L, Count("SELECT COUNT(*) FROM tblOrganization"));
         }
+    
+        [Fact]
+        public void GraphImportPagesGroupMembersIntoTheInternalGroup()
+        {
+            _db.Store.ExecuteNonQuery("INSERT INTO tblLocation (nID, tShortName, nLevel, tFullName) VALUES (40, 'Lincoln Elementary', 3, 'USA\\Springfield\\Lincoln Elementary')");
+
+            new MSGraphImporter().GetUsers(_session);
+
+            Assert.Equal("u-1,u-2,u-3", _db.Scalar("SELECT group_concat(ExternalID) FROM (SELECT ExternalID FROM tblUserAccount ORDER BY nID)"));
+            Assert.Equal(3L, Count("SELECT COUNT(*) FROM tblGroupMember WHERE nGroupID = 1"));
+            Assert.Equal("ghale@springfield.example", Account("Name", "u-2"));
+            Assert.Equal(2L, Account("Category", "u-3"));
+            Assert.Equal(40L, Account("Location", "u-1"));
+            Assert.Equal("Annex", Account("Location || ''", "u-3"));
+
+            _db.Store.ExecuteNonQuery("UPDATE tblImportRule SET tLastRun = '2000-01-01 00:00:00'");
+            new MSGraphImporter().GetUsers(_session);
+            Assert.Equal(3L, Count("SELECT COUNT(*) FROM tblUserAccount"));
+            Assert.Equal(3L, Count("SELECT COUNT(*) FROM tblGroupMember"));
+            Assert.Equal("0|3", _db.Scalar("SELECT nTotalAdded || '|' || nTotalSynchronized FROM tblImportRule WHERE nID = 2"));
+        }
+
+        [Theory]
+        [InlineData("UPDATE tblImportRuleGroup SET tExternalName = 'Lincoln''s Teachers'")]
+        [InlineData("UPDATE tblImportRule SET tSecretKey = 'wrong' WHERE nID = 2")]
+        public void GraphImportOfUnknownGroupOrWithWrongCredentialsAddsNothing(string sql)
+        {
+            _db.Store.ExecuteNonQuery(sql);
+
+            new MSGraphImporter().GetUsers(_session);
+
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM tblUserAccount"));
+        }
     }
 }
