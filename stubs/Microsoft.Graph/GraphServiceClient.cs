@@ -84,74 +84,69 @@ namespace Microsoft.Graph
         public string DisplayName { get; set; }
     }
 
-    public class GraphServiceGroupsCollectionRequestBuilder
+    /// <summary>
+    /// A resource of the service, by its URL.
+    /// </summary>
+    public abstract class RequestBuilder
     {
-        private GraphServiceClient _client;
-        private string _url;
+        protected GraphServiceClient Client;
+        protected string Url;
 
-        public GraphServiceGroupsCollectionRequestBuilder(GraphServiceClient client, string url)
+        protected RequestBuilder(GraphServiceClient client, string url)
         {
-            _client = client;
-            _url = url;
+            Client = client;
+            Url = url;
+        }
+    }
+
+    public class GraphServiceGroupsCollectionRequestBuilder : RequestBuilder
+    {
+        public GraphServiceGroupsCollectionRequestBuilder(GraphServiceClient client, string url) : base(client, url)
+        {
         }
 
         public GroupRequestBuilder this[string id]
         {
-            get { return new GroupRequestBuilder(_client, _url + "/" + Uri.EscapeDataString(id)); }
+            get { return new GroupRequestBuilder(Client, Url + "/" + Uri.EscapeDataString(id)); }
         }
 
         public GraphServiceGroupsCollectionRequest Request()
         {
-            return new GraphServiceGroupsCollectionRequest(_client, _url);
+            return new GraphServiceGroupsCollectionRequest(Client, Url);
         }
     }
 
-    public class GroupRequestBuilder
+    public class GroupRequestBuilder : RequestBuilder
     {
-        private GraphServiceClient _client;
-        private string _url;
-
-        public GroupRequestBuilder(GraphServiceClient client, string url)
+        public GroupRequestBuilder(GraphServiceClient client, string url) : base(client, url)
         {
-            _client = client;
-            _url = url;
         }
 
         public GroupMembersCollectionWithReferencesRequestBuilder Members
         {
-            get { return new GroupMembersCollectionWithReferencesRequestBuilder(_client, _url + "/members"); }
+            get { return new GroupMembersCollectionWithReferencesRequestBuilder(Client, Url + "/members"); }
         }
     }
 
-    public class GroupMembersCollectionWithReferencesRequestBuilder
+    public class GroupMembersCollectionWithReferencesRequestBuilder : RequestBuilder
     {
-        private GraphServiceClient _client;
-        private string _url;
-
-        public GroupMembersCollectionWithReferencesRequestBuilder(GraphServiceClient client, string url)
+        public GroupMembersCollectionWithReferencesRequestBuilder(GraphServiceClient client, string url) : base(client, url)
         {
-            _client = client;
-            _url = url;
         }
 
         public GroupMembersCollectionWithReferencesRequest Request()
         {
-            return new GroupMembersCollectionWithReferencesRequest(_client, _url);
+            return new GroupMembersCollectionWithReferencesRequest(Client, Url);
         }
     }
 
     /// <summary>
     /// A GET of a collection, with its query options.
     /// </summary>
-    public abstract class CollectionRequest
+    public abstract class CollectionRequest : RequestBuilder
     {
-        protected GraphServiceClient Client;
-        protected string Url;
-
-        protected CollectionRequest(GraphServiceClient client, string url)
+        protected CollectionRequest(GraphServiceClient client, string url) : base(client, url)
         {
-            Client = client;
-            Url = url;
         }
 
         protected void AddQueryOption(string name, string value)
