@@ -116,9 +116,11 @@ namespace MqTests
         public void FirstRunStartsAtTheTimeStampAndTakesOneBundle()
         {
             TestDatabase.ResetInbox(TestDatabase.Message("Before", date: DateTime.Now.AddMinutes(-30)));
-            TestDatabase.Append(Enumerable.Range(1, 26).Select(i => TestDatabase.Message("After " + i)).ToArray());
             _db.AddIntegration(993);
+            new IncomingMailMonitor().Start();
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM tblRecord"));
 
+            TestDatabase.Append(Enumerable.Range(1, 26).Select(i => TestDatabase.Message("After " + i)).ToArray());
             new IncomingMailMonitor().Start();
 
             Assert.Equal(25L, Count("SELECT COUNT(*) FROM tblRecord"));

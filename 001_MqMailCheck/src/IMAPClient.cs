@@ -139,7 +139,7 @@ namespace MqMailCheck
         /// <summary>
         /// Returns the first UID to search from, which is the stored last UID plus one. If none is
         /// stored, it is the first message at or after the integration timestamp. If no such
-        /// message is found, it is 1.
+        /// message is found, it is the mailbox's next UID, so no message already there is taken.
         /// </summary>
         private int GetUIDToProcess(MqMailIntegration integration, Imap imap)
         {
@@ -164,6 +164,10 @@ namespace MqMailCheck
 
                             // Fetch sent time with timezone
                             Chilkat.Email header = imap.FetchSingleHeader(intUID, true);
+                            if (header == null)
+                            {
+                                continue;
+                            }
                             DateTime msgDate = header.EmailDate;
                             CkDateTime imapDT = header.GetDt();
                             if (header.LastMethodSuccess)
@@ -188,8 +192,9 @@ namespace MqMailCheck
 
                 if (intLastProcessedEmailUID == 0)
                 {
-                    // When nothing matches, searching from UID 1 takes in the whole Inbox.
-                    intLastProcessedEmailUID = 1;
+                    // When nothing matches, every message in the Inbox predates the integration,
+                    // so the search starts after the last of them.
+                    intLastProcessedEmailUID = imap.UidNext;
                 }
 
                 MqEventLog.LogInformation("IMAPClient.GetMessages, We will start processing emails for the first time, the first message UID of this timestamp is: " + intLastProcessedEmailUID + " for mailbox " + integration.Mailbox, MqEventLog.EventLogLevel.INCOMING_MAIL_1);

@@ -65,10 +65,10 @@ namespace MqMailCheck
         /// </summary>
         private void ProcessMailForAllProjects()
         {
+            MqCensusSessionCore session = new MqCensusSessionCore();
             try
             {
                 MqEventLog.LogInformation("IncomingMailMonitor.ProcessMailForAllProjects, Process all projects ", MqEventLog.EventLogLevel.INCOMING_MAIL_2);
-                MqCensusSessionCore session = new MqCensusSessionCore();
                 VNLogonInfoFile logon = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
                 if (session.OpenTrustedSession(logon.User, logon.CenSessionFile, "CENSUS_INTEGRITY_KEY_PLACEHOLDER"))
                 {
@@ -98,7 +98,13 @@ namespace MqMailCheck
                 // Initialize the email integrity checker based on the services running
                 IncomingEmailIntegrityChecker integrityChecker = new IncomingEmailIntegrityChecker();
                 integrityChecker.Start();
-
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+            }
+            finally
+            {
                 // Lastly cleanup after ourselves.
                 session.CloseSession();
                 if (session is IDisposable)
@@ -112,10 +118,6 @@ namespace MqMailCheck
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
                 GC.Collect();
-            }
-            catch (Exception ex)
-            {
-                MqEventLog.LogError(ex);
             }
         }
 

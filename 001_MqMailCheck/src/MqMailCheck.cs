@@ -88,6 +88,7 @@ namespace MqMailCheck
                     // never checks mail.
                     if (interval > 0)
                     {
+                        _runningState.Running = true;
                         //Check for new email interval, converted from minutes to milliseconds
                         _timer = new Timer(interval * 60 * 1000);
                         _timer.Elapsed += new ElapsedEventHandler(ExecuteTimer);
@@ -105,17 +106,20 @@ namespace MqMailCheck
 
         /// <summary>
         /// Stopping the timer first keeps runs from overlapping when one run takes longer than the
-        /// interval. The timer restarts only after the run has finished.
+        /// interval. The timer restarts only after the run has finished, and only while the
+        /// service has not been stopped.
         /// </summary>
         private static void ExecuteTimer(object source, ElapsedEventArgs e)
         {
             _timer.Stop();
             IncomingMailMonitor InMonitor = new IncomingMailMonitor();
-            _runningState.Running = true;
             InMonitor.ParentThread = _runningState;
             InMonitor.Start();
             System.GC.Collect();
-            _timer.Start();
+            if (_runningState.Running)
+            {
+                _timer.Start();
+            }
         }
 
 

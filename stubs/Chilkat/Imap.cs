@@ -33,6 +33,14 @@ namespace Chilkat
         public string LastErrorText { get; private set; } = "";
 
         /// <summary>
+        /// The UID the selected mailbox gives its next message.
+        /// </summary>
+        public int UidNext
+        {
+            get { return (int)(_folder.UidNext?.Id ?? 0); }
+        }
+
+        /// <summary>
         /// No unlock code is accepted: the component runs as its free version.
         /// </summary>
         public bool UnlockComponent(string unlockCode)
