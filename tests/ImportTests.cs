@@ -1,4 +1,5 @@
 using MqCenCore;
+using Newtonsoft.Json.Linq;
 using RecordImporter;
 using System;
 using System.IO;
@@ -70,6 +71,23 @@ namespace MqTests
         }
 
         [Fact]
+        public void PowerSchoolImportTakesSchoolWithoutAddressAndStudentWithoutSchedule()
+        {
+            JObject data = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample-data.json")));
+            ((JObject)data["powerschool"]["schools"][1]).Remove("addresses");
+            ((JObject)data["powerschool"]["schools"][0]["students"][1]).Remove("schedule_setup");
+            string strFile = Path.Combine(_db.Folder, "data.json");
+            File.WriteAllText(strFile, data.ToString());
+            System.Net.HttpListener standIn = StandInServer.Program.Start(strFile, "http://127.0.0.1:8086/");
+            _db.Store.ExecuteNonQuery("UPDATE tblImportRule SET tServiceURL = 'http://127.0.0.1:8086/'");
+
+            new PowerSchoolConnector().ImportUsers(_session);
+            standIn.Stop();
+
+            Assert.Equal("t1,t11,t12,s101,s102,t21,s201", _db.Scalar("SELECT group_concat(ExternalID) FROM (SELECT ExternalID FROM tblUserAccount ORDER BY nID)"));
+        }
+
+        [Fact]
         public void PowerSchoolWrongSecretAddsNothing()
         {
             _db.Store.ExecuteNonQuery("UPDATE tblImportRule SET tSecretKey = 'wrong'");
@@ -99,6 +117,16 @@ namespace MqTests
             Assert.Equal(3L, Count("SELECT COUNT(*) FROM tblUserAccount"));
             Assert.Equal(3L, Count("SELECT COUNT(*) FROM tblGroupMember"));
             Assert.Equal("0|3", _db.Scalar("SELECT nTotalAdded || '|' || nTotalSynchronized FROM tblImportRule WHERE nID = 2"));
+        }
+
+        [Fact]
+        public void GraphImportFindsGroupWhoseNameHasAQuote()
+        {
+            _db.Store.ExecuteNonQuery("UPDATE tblImportRuleGroup SET tExternalName = 'Principal''s Office'");
+
+            new MSGraphImporter().GetUsers(_session);
+
+            Assert.Equal("u-9", _db.Scalar("SELECT group_concat(ExternalID) FROM tblUserAccount"));
         }
 
         [Theory]

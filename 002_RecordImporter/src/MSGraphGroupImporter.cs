@@ -43,9 +43,7 @@ namespace RecordImporter
 						break;
 					}
 
-					// This is overwritten with each page's count rather than added to, so after
-					// several pages it holds only the last page's size.
-					_importRule.ImpRuleDefinition.TotalProcessed = usersPage.Count;
+					_importRule.ImpRuleDefinition.TotalProcessed += usersPage.Count;
 
 					DataTableConverter dataConverter = new DataTableConverter(false);
 					System.Data.DataTable datatable = dataConverter.Convert(usersPage);

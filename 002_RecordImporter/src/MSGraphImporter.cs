@@ -52,11 +52,11 @@ namespace RecordImporter
                             userImportRule.UserGroups = new List<MappedUserGroup>();
                             userImportRule.UserGroups.Add(userGroup);
 
-                            // The group name is put straight into the displayName filter between
-                            // single quotes.
-                            Task<IGraphServiceGroupsCollectionPage> taskGetGroup = graphClient.Groups.Request().Filter("displayName eq '" + userGroup.ExternalName + "'").GetAsync();
-                            // If the lookup does not finish in time, this group is skipped with no
-                            // log entry and no finalize.
+                            // The group name goes into the displayName filter between single quotes,
+                            // each quote in it doubled as OData string literals require.
+                            Task<IGraphServiceGroupsCollectionPage> taskGetGroup = graphClient.Groups.Request().Filter("displayName eq '" + userGroup.ExternalName.Replace("'", "''") + "'").GetAsync();
+                            // If the lookup does not finish in time, this group is skipped with a
+                            // warning and no finalize.
                             if (taskGetGroup.Wait(MAX_WAITING_IMPORT_USERS_FROM_GROUP))
                             {
                                 IGraphServiceGroupsCollectionPage groups = taskGetGroup.Result;
@@ -79,6 +79,10 @@ namespace RecordImporter
                                     }
                                 }
                                 recordImporterManager.FinalizeImport();
+                            }
+                            else
+                            {
+                                MqEventLog.LogWarning($"MSGraphImporter.GetUsers: Timeout exceeded getting group {userGroup.ExternalName}");
                             }
                         }
                     }
@@ -108,6 +112,7 @@ namespace RecordImporter
         /// </summary>
         public void InitializeImport()
         {
+            _rule.TotalProcessed = 0;
             _rule.TotalErrors = 0;
             _rule.TotalAdded = 0;
             _rule.TotalImported = 0;

@@ -68,9 +68,12 @@ namespace RecordImporter
 					strResponse = await response.Content.ReadAsStringAsync();
 
 				}
+				else
+				{
+					MqEventLog.LogError("PowerSchoolConnector.GetAuthenticationToken - the token request failed with status " + response.StatusCode);
+					return "";
+				}
 
-				// When the request fails the body stays empty, deserialization yields null and
-				// reading the token throws; the catch then returns an empty token.
 				var oauthResult = JsonConvert.DeserializeObject<PowerSchoolOAuth>(strResponse);
 
 				return oauthResult.access_token;
@@ -106,15 +109,13 @@ namespace RecordImporter
                             MqEventLog.LogInformation("PowerSchoolConnector.ImportUsers. Executing # rule: " + rule.ID, MqEventLog.EventLogLevel.Verbose);
                             var userImportRule = new UserImportRule(session, rule);
                             var strGetAuthTokenTask = GetAuthenticationToken(rule);
-                            // Blocks the thread while waiting; on a timeout the rule is skipped
-                            // silently and its last run data is not updated.
-                            if (strGetAuthTokenTask.Wait(MAX_WAITING_IMPORT_USERS_FROM_PS))
+                            // Blocks the thread while waiting; on a timeout, or when no token came
+                            // back, the rule is skipped and its last run data is not updated.
+                            if (strGetAuthTokenTask.Wait(MAX_WAITING_IMPORT_USERS_FROM_PS) && !string.IsNullOrEmpty(strGetAuthTokenTask.Result))
                             {
                                 var strAuthToken = strGetAuthTokenTask.Result;
                                 MqEventLog.LogInformation("PowerSchoolConnector.ImportUsers authToken received=" + (strAuthToken != null && strAuthToken != ""), MqEventLog.EventLogLevel.Verbose);
                                 PowerSchoolImporter dtPowerSchoolImporter = new PowerSchoolImporter(userImportRule, session, strAuthToken);
-                                // Runs even when the token came back empty, in which case the
-                                // importer receives an empty token.
                                 if (dtPowerSchoolImporter.Import().Wait(MAX_WAITING_IMPORT_USERS_FROM_PS))
                                 {
                                     MqEventLog.LogInformation("PowerSchoolConnector.GetUsers: Finished getting Users", MqEventLog.EventLogLevel.Verbose);

@@ -186,7 +186,7 @@ namespace RecordImporter
                 tempLoc.ShortName = strRoom;
                 tempLoc.Level = VNLocation.LevelEnum.Room;
                 tempLoc.Country = PowerSchoolImporter.DefaultCountry();
-                tempLoc.City = school.addresses.physical.city;
+                tempLoc.City = school.addresses?.physical?.city;
                 tempLoc.Building_School = school.name;
                 // The grade level is stored in the floor slot of the location hierarchy.
                 tempLoc.Floor = strGrade;

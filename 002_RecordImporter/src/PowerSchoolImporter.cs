@@ -301,8 +301,8 @@ namespace RecordImporter
         /// </summary>
         async Task ImportStudents(PowerSchoolSchoolDetail school, RecordImporterManager recordImporterManager, PowerSchoolDistrictDetail district)
         {
-            // Student and staff pages share one import rule definition, so its default values and
-            // TotalProcessed are rewritten before each page is imported.
+            // Student and staff pages share one import rule definition, so its default values are
+            // rewritten before each page is imported, and each page adds to TotalProcessed.
             try
             {
                 MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents: Getting Students");
@@ -343,11 +343,10 @@ namespace RecordImporter
                                 // The grade level serves as the floor name and the home room as
                                 // the room, so each distinct pair adds a floor and room under this
                                 // school.
-                                AddLocation(school, studentDetail.school_enrollment.grade_level, studentDetail.schedule_setup.home_room);
+                                AddLocation(school, studentDetail.school_enrollment.grade_level, studentDetail.schedule_setup?.home_room);
                             }
 
-                            // This holds the count of the current page only, not a running total.
-                            _importRule.ImpRuleDefinition.TotalProcessed = students.Count;
+                            _importRule.ImpRuleDefinition.TotalProcessed += students.Count;
 
                             DataTableConverter dataTableConverter = new DataTableConverter(true);
                             DataTable studentDataTable = dataTableConverter.Convert(students);
@@ -427,7 +426,7 @@ namespace RecordImporter
 
                             MqEventLog.LogInformation($"PowerSchoolImporter.ImportStaff got{staffs.Count}staffs");
 
-                            _importRule.ImpRuleDefinition.TotalProcessed = staffs.Count;
+                            _importRule.ImpRuleDefinition.TotalProcessed += staffs.Count;
 
                             DataTableConverter dataTableConverter = new DataTableConverter(true);
                             DataTable staffDataTable = dataTableConverter.Convert(staffs);
@@ -482,8 +481,8 @@ namespace RecordImporter
             return client;
         }
         /// <summary>
-        /// Builds the full name of the school location without adding it; expects the school to
-        /// have a physical address. A null school gives an empty string.
+        /// Builds the full name of the school location without adding it; a school without a
+        /// physical address gets an empty city. A null school gives an empty string.
         /// </summary>
         public static string GetSchoolFullName(PowerSchoolSchoolDetail school, MqCensusSessionCore session)
         {
@@ -495,7 +494,7 @@ namespace RecordImporter
                      ShortName = school.name,
                      Level = VNLocation.LevelEnum.BuildingSchool,
                      Country = DefaultCountry(),
-                     City = school.addresses.physical.city
+                     City = school.addresses?.physical?.city
                  }.GetFullName(VNLocation.LevelEnum.BuildingSchool);
             }
 
