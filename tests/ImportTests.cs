@@ -78,11 +78,10 @@ namespace MqTests
             ((JObject)data["powerschool"]["schools"][0]["students"][1]).Remove("schedule_setup");
             string strFile = Path.Combine(_db.Folder, "data.json");
             File.WriteAllText(strFile, data.ToString());
-            System.Net.HttpListener standIn = StandInServer.Program.Start(strFile, "http://127.0.0.1:8086/");
+            StandInServer.Program.Start(strFile, "http://127.0.0.1:8086/");
             _db.Store.ExecuteNonQuery("UPDATE tblImportRule SET tServiceURL = 'http://127.0.0.1:8086/'");
 
             new PowerSchoolConnector().ImportUsers(_session);
-            standIn.Stop();
 
             Assert.Equal("t1,t11,t12,s101,s102,t21,s201", _db.Scalar("SELECT group_concat(ExternalID) FROM (SELECT ExternalID FROM tblUserAccount ORDER BY nID)"));
         }
