@@ -61,8 +61,7 @@ namespace MqMailCheck
 
                 MessageSet messageSet = null;
 
-                int intLastProcessedEmailUID = 0;
-                intLastProcessedEmailUID = GetUIDToProcess(integration, imap);
+                int intLastProcessedEmailUID = GetUIDToProcess(integration, imap);
 
                 // With a first UID of 101 this becomes "UID 101:*". The open end means a mailbox
                 // whose highest UID is below the start still returns that last message.

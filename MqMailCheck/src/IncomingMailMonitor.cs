@@ -131,10 +131,10 @@ namespace MqMailCheck
                 MqMailIntegrationCollection integrations = null;
                 MqEventLog.LogInformation("IncomingMailMonitor.ProcessIntegrationsForProject, Processing project: " + project.Name, MqEventLog.EventLogLevel.INCOMING_MAIL_2);
                 // Now get all email integrations for this project - should be quick, but we do it as close to the loop as possible.
-                integrations = (MqMailIntegrationCollection)new MqMailIntegrationManager(session, project).GetMailIntegrations();
+                integrations = new MqMailIntegrationManager(session, project).GetMailIntegrations();
 
                 // Iterate through all mail integration configurations
-                Array KeyArray = (Array)integrations.Keys;
+                Array KeyArray = integrations.Keys;
                 MqMailIntegration integration;
                 for (int i = 0; i < KeyArray.Length; i++)
                 {

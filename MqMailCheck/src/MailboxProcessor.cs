@@ -37,7 +37,7 @@ namespace MqMailCheck
 
                 // Only port 993 selects IMAP. Any other port goes through the POP3 reader, even if
                 // that port also serves IMAP.
-                if(_mailIntegration.Port == 993)
+                if(_mailIntegration.Port == IMAPClient.DEFAULT_PORT)
                 {
                     blnUsingIMAP = true;
                 }
