@@ -47,8 +47,8 @@ namespace RecordImporter
 
 				// Client ID and secret joined with a colon and Base64 encoded, as HTTP Basic
 				// authentication requires.
-				var strEncodedSec = String.Format("{0}:{1}", strClientID, strClientSecret);
-				var encodedSec = Convert.ToBase64String(Encoding.UTF8.GetBytes(strEncodedSec));
+				var strClientCredentials = String.Format("{0}:{1}", strClientID, strClientSecret);
+				var encodedCredentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(strClientCredentials));
 
 				HttpClient httpClient = new HttpClient
 				{
@@ -56,7 +56,7 @@ namespace RecordImporter
 				};
 				httpClient.DefaultRequestHeaders.TryAddWithoutValidation(
 					"Authorization",
-					String.Format("Basic {0}", encodedSec));
+					String.Format("Basic {0}", encodedCredentials));
 
 				// Relative path resolved against the rule's service URL set as the base address.
 				var request = new HttpRequestMessage(HttpMethod.Post, "oauth/access_token/");
@@ -115,8 +115,8 @@ namespace RecordImporter
                             {
                                 var strAuthToken = strGetAuthTokenTask.Result;
                                 MqEventLog.LogInformation("PowerSchoolConnector.ImportUsers authToken received=" + (strAuthToken != null && strAuthToken != ""), MqEventLog.EventLogLevel.Verbose);
-                                PowerSchoolImporter dtPowerSchoolImporter = new PowerSchoolImporter(userImportRule, session, strAuthToken);
-                                if (dtPowerSchoolImporter.Import().Wait(MAX_WAITING_IMPORT_USERS_FROM_PS))
+                                PowerSchoolImporter powerSchoolImporter = new PowerSchoolImporter(userImportRule, session, strAuthToken);
+                                if (powerSchoolImporter.Import().Wait(MAX_WAITING_IMPORT_USERS_FROM_PS))
                                 {
                                     MqEventLog.LogInformation("PowerSchoolConnector.GetUsers: Finished getting Users", MqEventLog.EventLogLevel.Verbose);
                                     // Last run data is recorded only after the import finishes

@@ -71,8 +71,8 @@ namespace RecordImporter
                 await ImportStaff(null, recordImporterManager, districtContainerDetail);
 
                 int intCurrentPage = 0;
-                bool boolMoreRoomRecords = true;
-                while (boolMoreRoomRecords)
+                bool boolMoreSchoolRecords = true;
+                while (boolMoreSchoolRecords)
                 {
                     // Pages are 1-based: the counter is bumped inside the string, so the first
                     // request asks for page=1, then 2, and so on.
@@ -97,7 +97,7 @@ namespace RecordImporter
                         // marks the end.
                         if (schoolContainer.schools.school == null)
                         {
-                            boolMoreRoomRecords = false;
+                            boolMoreSchoolRecords = false;
                             break;
                         }
 
